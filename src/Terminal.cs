@@ -401,9 +401,9 @@ namespace com_terminal
             catch (Exception except)
             {
                 print_log(except.Message + " не удалось считать кадр\n");
-                mainForm.update_timer_log("Ошибка");
                 if (status == Status.wait_final_res) { print_log("Прошивка не удалась\n"); }
                 set_status(Status.default_status);
+                mainForm.update_timer_log("Ошибка");
             }
         }
 
@@ -432,6 +432,15 @@ namespace com_terminal
                 Interlocked.Add(ref threadCountInTimer, -1);
                 print_log("Предыдущий запуск таймера не успел закончиться\n");
                 return;
+            }
+
+            // SerialPort в Mono не вызывает DataReceived, поэтому порты читаются по таймеру
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                foreach (SerialPort port in scanedPorts.ToList())
+                {
+                    if (port.IsOpen && port.BytesToRead > 0) { data_received_host(port, null); }
+                }
             }
 
             // The load button is shown only while a device is known.
@@ -466,8 +475,8 @@ namespace com_terminal
                 if (time > 5000)
                 {
                     print_log("device не отвечает более 5 секунд\n");
-                    mainForm.update_timer_log("Ошибка");
                     set_status(Status.default_status);
+                    mainForm.update_timer_log("Ошибка");
                 }
             }
             else if (status == Status.wait_final_res)
@@ -478,9 +487,9 @@ namespace com_terminal
                 // The final answer is given 30 seconds, longer than the other limits.
                 if (time > 30000)
                 {
-                    mainForm.update_timer_log("Ошибка");
                     print_log("Прошивка не удалась\n");
                     set_status(Status.default_status);
+                    mainForm.update_timer_log("Ошибка");
                 }
             }
             else
