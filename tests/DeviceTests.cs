@@ -23,16 +23,17 @@ namespace com_terminal.Tests
         public DeviceTests()
         {
             var shown = new ManualResetEventSlim();
+            MainForm mainForm = null;
             ui = new Thread(() =>
             {
-                var mainForm = new MainForm();
+                mainForm = new MainForm();
                 mainForm.Shown += (s, e) => shown.Set();
                 Application.Run(mainForm);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(shown.Wait(10000));
-            form = (MainForm)Application.OpenForms[0];
+            form = mainForm;
         }
 
         public void Dispose()
