@@ -86,25 +86,27 @@ namespace com_terminal.Tests
             Assert.Contains(BitConverter.ToString(Packet.Packet0x55), ui_get(() => form.textBoxLog.Text));
         }
 
-        private void startUpload(int size)
+        private byte[] startUpload(int size)
         {
             startDevice();
             waitStatus("Пульт подключен");
             string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray());
+            byte[] firmware = Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(path, firmware);
             form.Invoke((Action)(() =>
             {
                 form.terminal.sendedFile = new ByteFile(path);
                 form.terminal.loadStatus = Terminal.LoadStatus.start;
             }));
+            return firmware;
         }
 
         [Fact]
         public void UploadsFirmware()
         {
-            startUpload(300);
+            byte[] firmware = startUpload(300);
             waitStatus("Прошивка завершена успешно за");
-            Assert.Equal(Enumerable.Range(0, 300).Select(i => (byte)(i * 7)), File.ReadAllBytes(output));
+            Assert.Equal(firmware, File.ReadAllBytes(output));
         }
 
         [Fact]
