@@ -56,7 +56,7 @@ namespace com_terminal
         /// <returns></returns>
         private int waitDevice()
         {
-            waitCountToDevice++;
+            Interlocked.Increment(ref waitCountToDevice);
             // Returns the time already waited before this tick: the first call gives 0, the
             // eleventh 1000 ms with a 100 ms tick.
             return (waitCountToDevice - 1) * timeTick;
@@ -142,13 +142,18 @@ namespace com_terminal
         private void closePorts(string spec_port = "All") {
             // Passing a port name keeps that port open; the default "All" closes every scanned
             // port.
-            foreach(SerialPort port in scanedPorts) {
-                if (port.PortName.Equals(spec_port) == false) {
-                    if (port.IsOpen == true)
-                    {
-                        port.Close();
+            // закрытые порты убираются из списка; lock не дает сканированию добавлять порты в это время
+            lock (scanedPorts)
+            {
+                foreach(SerialPort port in scanedPorts) {
+                    if (port.PortName.Equals(spec_port) == false) {
+                        if (port.IsOpen == true)
+                        {
+                            port.Close();
+                        }
                     }
                 }
+                scanedPorts.RemoveAll(port => port.IsOpen == false);
             }
         }
 
@@ -233,24 +238,28 @@ namespace com_terminal
             {
                 closePorts();
                 portsNames = ports;
-                foreach (var portName in portsNames)
+                // порт, приславший 0x55 во время сканирования, закроет остальные (closePorts) после него
+                lock (scanedPorts)
                 {
-                    // Scanning and the first handshake run at 9600 baud; the upload switches to
-                    // 115200 later.
-                    SerialPort port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One);
-                    try
+                    foreach (var portName in portsNames)
                     {
-                        // перед работой необходимо открыть порт
-                        port.Open();
-                        // подписываемся на событие прихода данных в порт
-                        port.DataReceived += new SerialDataReceivedEventHandler(data_received_host);
-                        // Only ports that opened are kept, so a busy port is skipped until the
-                        // port list changes again.
-                        scanedPorts.Add(port);
-                    }
-                    catch(Exception e)
-                    {
-                        print_log("не удалось откртыть порт. " + e.Message + "\n");
+                        // Scanning and the first handshake run at 9600 baud; the upload switches to
+                        // 115200 later.
+                        SerialPort port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One);
+                        try
+                        {
+                            // перед работой необходимо открыть порт
+                            port.Open();
+                            // подписываемся на событие прихода данных в порт
+                            port.DataReceived += new SerialDataReceivedEventHandler(data_received_host);
+                            // Only ports that opened are kept, so a busy port is skipped until the
+                            // port list changes again.
+                            scanedPorts.Add(port);
+                        }
+                        catch(Exception e)
+                        {
+                            print_log("не удалось откртыть порт. " + e.Message + "\n");
+                        }
                     }
                 }
             }
@@ -466,7 +475,7 @@ namespace com_terminal
                 // is not counted.
                 if (loadStatus == LoadStatus.start)
                 {
-                    timeLoad++;
+                    Interlocked.Increment(ref timeLoad);
                     mainForm.update_timer_log("Прошивка идет: " + ((uint)(timeLoad * ((double)timeTick / 1000) + 0.5)).ToString().PadLeft(2, ' ') + " сек");
                 }
                 else { mainForm.update_timer_log("Ожидание загрузки файла"); }
@@ -481,7 +490,7 @@ namespace com_terminal
             }
             else if (status == Status.wait_final_res)
             {
-                timeLoad++;
+                Interlocked.Increment(ref timeLoad);
                 int time = waitDevice();
                 mainForm.update_timer_log("Прошивка идет: " + ((uint)(timeLoad * ((double)timeTick / 1000) + 0.5)).ToString().PadLeft(2, ' ') + " сек");
                 // The final answer is given 30 seconds, longer than the other limits.

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -118,6 +121,9 @@ namespace com_terminal.Tests
             waitStatus("Пульт не подключен", 3);
             Thread.Sleep(200);
             Assert.False(ui_get(() => form.buttonLoad.Visible));
+            // после повторного сканирования в списке только открытые порты, закрытые не копятся
+            var ports = (List<SerialPort>)typeof(Terminal).GetField("scanedPorts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.terminal);
+            lock (ports) { Assert.All(ports, port => Assert.True(port.IsOpen)); }
         }
 
         [Fact]
