@@ -5,10 +5,10 @@ namespace com_terminal
     /// </summary>
     enum PacketCommand // команды, изначально на device
     {
-        connect = 85, // None 0x55
-        not_ready_receive_data = 1, // None 0x01
-        ready_receive_data = 2, // None 0x02
-        recieved_data = 3, // None 0x03
+        connect = 85, // 0x55
+        not_ready_receive_data = 1, // 0x01
+        ready_receive_data = 2, // 0x02
+        recieved_data = 3, // 0x03
         request_id = 4,
         send_data = 5,
         request_send_setting = 6,
@@ -17,7 +17,7 @@ namespace com_terminal
         request_setting2 = 9,
         request_send_setting3 = 10,
         request_setting3 = 11,
-        end_session = 16, // None 0x10
+        end_session = 16, // 0x10
         request_send_firmware = 18 // 0x12
     }
 }

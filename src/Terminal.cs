@@ -375,7 +375,7 @@ namespace com_terminal
                             // announcing itself with a connect frame.
                             mainPort.BaudRate = 9600;
                             mainTimer.Start();
-                            // если устройство не начнет передавать нам, то это точно имя ошибкой о чем даже скажем в timerHandler
+                            // если устройство не начнет передавать нам, то это точно имя ошибкой о чем даже скажем в OnTimedEvent
                             set_status(Status.wait_final_res);
                         }
                     }
